@@ -1,0 +1,6 @@
+namespace ClientServerCommon.DatabaseObjects {
+    public class MaArticle : MaBase {
+        public string Name { get; set; }
+        public MaGoodsType GoodsType { get; set; }
+    }
+}

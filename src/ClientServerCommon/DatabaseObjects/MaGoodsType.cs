@@ -1,0 +1,5 @@
+namespace ClientServerCommon.DatabaseObjects {
+    public class MaGoodsType : MaBase {
+        public string Name { get; set; }
+    }
+}
