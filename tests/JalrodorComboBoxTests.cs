@@ -1,0 +1,151 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ClientServerCommon.DatabaseObjects;
+using CustomControls;
+using Xunit;
+
+public class JalrodorComboBoxTests {
+    [Fact]
+    public void FillWithValuesShowsEachItemInALocalizedGrid() {
+        JalrodorComboBox box = Ui.FilledBox();
+        DataGridView grid = Ui.Grid(box);
+
+        Assert.Equal(3, box.Items.Count);
+        Assert.Equal(3, grid.RowCount);
+        DataGridViewColumn[] visible = grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).ToArray();
+        Assert.Equal(new[] { "Article name", "Article number", "Colour", "Goods type" }, visible.Select(c => c.HeaderText));
+        Assert.Equal(new object[] { "Aran", "C-3", "Cream", "Knitwear" }, visible.Select(c => grid.Rows[2].Cells[c.Index].Value));
+    }
+
+    [Fact]
+    public void DropDownPlacesThePopupUnderTheBoxOrMovesItInsideTheScreen() {
+        JalrodorComboBox box = Ui.FilledBox(new Point(10, 10));
+        Form popup = Ui.DropDown(box);
+        Point boxOnScreen = box.PointToScreen(Point.Empty);
+        Assert.True(popup.Visible);
+        Assert.Equal(new Point(boxOnScreen.X, boxOnScreen.Y + box.Height), popup.Location);
+        Assert.Equal(JalrodorComboBox.ResizePoint.Lower | JalrodorComboBox.ResizePoint.Right, box.ResizePointLocation);
+
+        Rectangle screen = Screen.PrimaryScreen.Bounds;
+        box = Ui.FilledBox(new Point(screen.Width - 100, screen.Height - 60));
+        popup = Ui.DropDown(box);
+        boxOnScreen = box.PointToScreen(Point.Empty);
+        Assert.Equal(new Point(screen.Width - popup.Width, boxOnScreen.Y - popup.Height), popup.Location);
+        Assert.Equal(JalrodorComboBox.ResizePoint.Left | JalrodorComboBox.ResizePoint.Upper, box.ResizePointLocation);
+    }
+
+    [Fact]
+    public void ALeftClickOnARowPutsItsItemInTheBoxAndHidesThePopup() {
+        JalrodorComboBox box = Ui.FilledBox();
+        Form popup = Ui.DropDown(box);
+
+        Ui.ClickRow(Ui.Grid(box), 1);
+
+        Assert.Equal("A-1 Tee", box.SelectedItem.ToString());
+        Assert.False(popup.Visible);
+    }
+
+    [Fact]
+    public void AddValueSelectsASharedValueAndBlanksTheBoxForDifferingOnes() {
+        JalrodorComboBox box = Ui.FilledBox();
+        MaBase polo = (MaBase)box.Items[0], tee = (MaBase)box.Items[1];
+
+        box.AddValue(polo);
+        box.AddValue(polo);
+        Assert.Same(polo, box.SelectedItem);
+
+        box.AddValue(tee);
+        Assert.Equal(-1, box.SelectedIndex);
+        box.AddValue(polo);
+        Assert.Equal(-1, box.SelectedIndex);
+    }
+
+    [Fact]
+    public void ClearEmptiesTheBoxAndThePopupCollection() {
+        JalrodorComboBox box = Ui.FilledBox();
+
+        box.Clear();
+
+        Assert.Empty(box.Items);
+        Assert.Empty((System.Collections.IEnumerable)Ui.Get(Ui.Popup(box), "_collection"));
+    }
+
+    [Fact]
+    public void TheClosedBoxDrawsTheSelectedItemsTextOrNothing() {
+        JalrodorComboBox box = Ui.FilledBox();
+        box.SelectedIndex = 2;
+
+        Assert.Equal(Render(null, box.Font), Render(e => Ui.Call(box, "OnDrawItem", e), box.Font, -1));
+        Assert.Equal(Render(g => g.DrawString("C-3 Aran", box.Font, Brushes.Black, 0, 0), box.Font),
+            Render(e => Ui.Call(box, "OnDrawItem", e), box.Font, box.SelectedIndex));
+    }
+
+    static Color[] Render(Action<Graphics> draw, Font font) {
+        using (Bitmap bitmap = new Bitmap(120, 20)) {
+            using (Graphics g = Graphics.FromImage(bitmap)) {
+                g.Clear(Color.White);
+                if (draw != null) draw(g);
+            }
+            return Enumerable.Range(0, bitmap.Width * bitmap.Height).Select(i => bitmap.GetPixel(i % bitmap.Width, i / bitmap.Width)).ToArray();
+        }
+    }
+
+    static Color[] Render(Action<DrawItemEventArgs> drawItem, Font font, int index) {
+        return Render(g => drawItem(new DrawItemEventArgs(g, font, new Rectangle(0, 0, 120, 20), index,
+            DrawItemState.None, Color.Black, Color.White)), font);
+    }
+
+    [Fact]
+    public void ThePopupHidesAndFocusesTheBoxWhenItLosesFocus() {
+        JalrodorComboBox box = Ui.FilledBox();
+        Form popup = Ui.DropDown(box);
+
+        Ui.Call(popup, "OnDeactivate", EventArgs.Empty);
+
+        Assert.False(popup.Visible);
+        Assert.True(box.Focused);
+    }
+
+    [Fact]
+    public void DroppingDownOrScrollingBeforeFillWithValuesThrows() {
+        JalrodorComboBox box = new JalrodorComboBox();
+        new Form { Controls = { box } }.Show();
+
+        Assert.Equal("_objectType", Assert.Throws<ArgumentNullException>(() => Ui.Call(box, "OnDropDown", EventArgs.Empty)).ParamName);
+        Assert.Equal("_objectType", Assert.Throws<ArgumentNullException>(() => Ui.Call(box, "OnMouseWheel",
+            new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120))).ParamName);
+    }
+
+    [Fact]
+    public void APopupThatCannotBeBuiltIsLoggedAndReportedInAnAbortRetryIgnoreBox() {
+        string[] buttons = null;
+        Timer timer = new Timer { Interval = 100 };
+        timer.Tick += delegate {
+            Form messageBox = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+            if (messageBox != null) {
+                timer.Stop();
+                buttons = messageBox.Controls.OfType<Button>().Select(b => b.Text).OrderBy(t => t).ToArray();
+                messageBox.DialogResult = DialogResult.Ignore;
+            }
+        };
+        StringWriter error = new StringWriter();
+        TextWriter standardError = Console.Error;
+        Console.SetError(error);
+        try {
+            timer.Start();
+            // The items are no MaArticle, so the popup's constructor fails on them.
+            Record.Exception(() => new JalrodorComboBox().FillWithValues(new object[] { Ui.Article("Polo", "B-2") }, typeof(MaArticle)));
+        }
+        finally {
+            timer.Dispose();
+            Console.SetError(standardError);
+        }
+
+        Assert.Contains("InvalidCastException", error.ToString());
+        Assert.Contains("JalrodorComboBoxPopup", error.ToString());
+        Assert.Equal(new[] { "Abort", "Ignore", "Retry" }, buttons);
+    }
+}
