@@ -160,7 +160,16 @@ namespace CustomControls {
             _Type = typeof(T);
             _parentComboBox = parentComboBox;
 
+            ClientXmlHandler.Instance.Subscribe(_collection);
+
+            _collection.ListChanged += 
+                new ListChangedEventHandler(_collection_ListChanged);
+
             dataGridView.Columns.AddRange(CreateColumns());
+            // The rows are sorted by the collection, never by the grid itself.
+            foreach (DataGridViewColumn column in dataGridView.Columns) {
+                column.SortMode = DataGridViewColumnSortMode.Programmatic;
+            }
             dataGridView.RowCount = _collection.Count;
             dataGridView.AutoResizeColumns();
 
@@ -384,6 +393,13 @@ namespace CustomControls {
                 dataGridView.Refresh();
                 this.Cursor = Cursors.Default;
             }
+        }
+
+        /// <summary>
+        /// Return is left to PreviewKeyDown alone, so the grid does not move on to the next row.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData) {
+            return keyData == Keys.Return || base.ProcessCmdKey(ref msg, keyData);
         }
 
         private void JalrodorComboBoxPopup_Shown(object sender, EventArgs e) {

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using ClientServerCommon;
 using ClientServerCommon.DatabaseObjects;
 using CustomControls;
 using Xunit;
@@ -46,6 +47,73 @@ public class JalrodorComboBoxTests {
 
         Assert.Equal("A-1 Tee", box.SelectedItem.ToString());
         Assert.False(popup.Visible);
+    }
+
+    static string[] GridCodes(DataGridView grid) {
+        return grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Code"].Value).ToArray();
+    }
+
+    static void ClickHeader(DataGridView grid, string column) {
+        Rectangle r = grid.GetCellDisplayRectangle(grid.Columns[column].Index, -1, false);
+        Ui.Click(grid, new Point(r.X + 5, r.Y + 5));
+    }
+
+    [Fact]
+    public void AHeaderClickSortsAscendingThenDescendingThenNotAndKeepsTheSelectedItem() {
+        JalrodorComboBox box = Ui.FilledBox();
+        DataGridView grid = Ui.Grid(box);
+        Ui.DropDown(box);
+        Ui.ClickRow(grid, 0);
+        Ui.DropDown(box);
+
+        ClickHeader(grid, "Article.Name");
+        Assert.Equal(new[] { "C-3", "B-2", "A-1" }, GridCodes(grid));
+        Assert.Equal(1, grid.SelectedRows.Cast<DataGridViewRow>().Single().Index);
+        Assert.Equal("B-2 Polo", box.SelectedItem.ToString());
+        Assert.Equal(GridCodes(grid), box.Items.Cast<MaColoredArticle>().Select(a => a.Code));
+
+        ClickHeader(grid, "Article.Name");
+        Assert.Equal(new[] { "A-1", "B-2", "C-3" }, GridCodes(grid));
+        ClickHeader(grid, "Article.Name");
+        Assert.Equal(new[] { "B-2", "A-1", "C-3" }, GridCodes(grid));
+        Assert.Equal(SortOrder.None, grid.Columns["Article.Name"].HeaderCell.SortGlyphDirection);
+        Assert.Equal("B-2 Polo", box.SelectedItem.ToString());
+    }
+
+    [Fact]
+    public void ReturnKeepsTheHighlightedItemAndEscapePutsBackTheOldOne() {
+        JalrodorComboBox box = Ui.FilledBox();
+        DataGridView grid = Ui.Grid(box);
+        Form popup = Ui.DropDown(box);
+        ClickHeader(grid, "Article.Name");
+
+        Ui.Key(grid, Keys.Down);
+        Ui.Key(grid, Keys.Down);
+        Assert.Equal("A-1 Tee", box.SelectedItem.ToString());
+        Ui.Key(grid, Keys.Up);
+        Ui.Key(grid, Keys.Return);
+        Assert.Equal("B-2 Polo", box.SelectedItem.ToString());
+        Assert.False(popup.Visible);
+
+        Ui.DropDown(box);
+        Ui.Key(grid, Keys.Down);
+        Assert.Equal("A-1 Tee", box.SelectedItem.ToString());
+        Ui.Key(grid, Keys.Escape);
+        Assert.Equal("B-2 Polo", box.SelectedItem.ToString());
+        Assert.False(popup.Visible);
+    }
+
+    [Fact]
+    public void ThePopupsCollectionIsSubscribedWhileThePopupLives() {
+        JalrodorComboBox box = Ui.FilledBox();
+        Form popup = Ui.Popup(box);
+        object collection = Ui.Get(popup, "_collection");
+        System.Collections.IList subscribers = (System.Collections.IList)Ui.Get(ClientXmlHandler.Instance, "_subscribers");
+        Assert.Contains(collection, subscribers.Cast<object>());
+
+        popup.Dispose();
+
+        Assert.DoesNotContain(collection, subscribers.Cast<object>());
     }
 
     [Fact]
