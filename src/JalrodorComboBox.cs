@@ -75,11 +75,11 @@ namespace CustomControls {
         }
 
         /// <summary>
-        /// Any selection change marks the box as Changed. The base method is not called, so
-        /// SelectedValueChanged handlers are not raised.
+        /// Any selection change marks the box as Changed.
         /// </summary>
         protected override void OnSelectedValueChanged(EventArgs e) {
             _state = BoxState.Changed;
+            base.OnSelectedValueChanged(e);
         }
 
         /// <summary>
@@ -159,17 +159,17 @@ namespace CustomControls {
 		}
 
         /// <summary>
-        /// A positive delta (wheel up) moves to the next row, not the previous one.
+        /// A positive delta (wheel up) moves to the previous row, as the Up key does.
         /// </summary>
         protected override void OnMouseWheel(MouseEventArgs e) {
             if (_comboPopup == null)
                 CreatePopup();
 
             if (e.Delta > 0) {
-                _comboPopup.GetType().GetMethod("SelectNextItem").Invoke(_comboPopup, null);
+                _comboPopup.GetType().GetMethod("SelectPreviousItem").Invoke(_comboPopup, null);
             }
             else if (e.Delta < 0) {
-                _comboPopup.GetType().GetMethod("SelectPreviousItem").Invoke(_comboPopup, null);
+                _comboPopup.GetType().GetMethod("SelectNextItem").Invoke(_comboPopup, null);
             }
         }
 

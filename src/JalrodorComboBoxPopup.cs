@@ -438,7 +438,7 @@ namespace CustomControls {
                 }
                 else if (_parentComboBox.ResizePointLocation == (JalrodorComboBox.ResizePoint.Left | JalrodorComboBox.ResizePoint.Lower)) {
                     if (pt.X - this.Location.X < 10) {
-                        if (pt.Y - this.ClientRectangle.Height - this.Location.Y < 10) {
+                        if (this.Location.Y + this.ClientRectangle.Height - pt.Y < 10) {
                             base.WndProc(ref m);
                         }
                     }

@@ -117,6 +117,53 @@ public class JalrodorComboBoxTests {
     }
 
     [Fact]
+    public void KeysAndTheWheelStepThroughTheClosedBox() {
+        JalrodorComboBox box = Ui.FilledBox();
+        Ui.DropDown(box);
+        Ui.ClickRow(Ui.Grid(box), 1);
+
+        Ui.Key(box, Keys.Down);
+        Assert.Equal("C-3 Aran", box.SelectedItem.ToString());
+        Ui.Key(box, Keys.Up);
+        Assert.Equal("A-1 Tee", box.SelectedItem.ToString());
+        Ui.Call(box, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120));
+        Assert.Equal("B-2 Polo", box.SelectedItem.ToString());
+        Ui.Call(box, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
+        Assert.Equal("A-1 Tee", box.SelectedItem.ToString());
+    }
+
+    [Fact]
+    public void APickRaisesSelectedIndexChangedAndSelectedValueChanged() {
+        JalrodorComboBox box = Ui.FilledBox();
+        int indexChanges = 0, valueChanges = 0;
+        box.SelectedIndexChanged += delegate { indexChanges++; };
+        box.SelectedValueChanged += delegate { valueChanges++; };
+        Ui.DropDown(box);
+
+        Ui.ClickRow(Ui.Grid(box), 2);
+
+        Assert.True(indexChanges > 0);
+        Assert.True(valueChanges > 0);
+    }
+
+    [Fact]
+    public void ThePopupResizesOnlyFromTheLowerLeftCornerWhenThatIsItsCorner() {
+        JalrodorComboBox box = Ui.FilledBox(new Point(Screen.PrimaryScreen.Bounds.Width - 100, 10));
+        Form popup = Ui.DropDown(box);
+        Assert.Equal(JalrodorComboBox.ResizePoint.Left | JalrodorComboBox.ResizePoint.Lower, box.ResizePointLocation);
+        int left = popup.Location.X, bottom = popup.Location.Y + popup.ClientRectangle.Height;
+
+        Assert.NotEqual(IntPtr.Zero, HitTest(popup, left + 2, bottom - 2));
+        Assert.Equal(IntPtr.Zero, HitTest(popup, left + 2, bottom - popup.ClientRectangle.Height / 2));
+    }
+
+    static IntPtr HitTest(Form popup, int x, int y) {
+        object[] message = { Message.Create(popup.Handle, 0x0084 /* WM_NCHITTEST */, IntPtr.Zero, (IntPtr)(y << 16 | x)) };
+        Ui.Call(popup, "WndProc", message);
+        return ((Message)message[0]).Result;
+    }
+
+    [Fact]
     public void AddValueSelectsASharedValueAndBlanksTheBoxForDifferingOnes() {
         JalrodorComboBox box = Ui.FilledBox();
         MaBase polo = (MaBase)box.Items[0], tee = (MaBase)box.Items[1];
