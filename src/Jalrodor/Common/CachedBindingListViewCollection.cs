@@ -53,7 +53,7 @@ namespace Jalrodor.Common.BindingListViewCollection {
         public string Sort {
             get { return _sort; }
             set {
-                _sort = value ?? string.Empty;
+                _sort = value;
                 UpdateView();
             }
         }
@@ -81,7 +81,6 @@ namespace Jalrodor.Common.BindingListViewCollection {
 
         static object GetValue(object item, string path) {
             foreach (string name in path.Split('.')) {
-                if (item == null) break;
                 item = item.GetType().GetProperty(name).GetValue(item, null);
             }
             return item;
