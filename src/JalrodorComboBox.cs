@@ -90,6 +90,7 @@ namespace CustomControls {
         protected override void OnDropDown(EventArgs e) {
             if (_comboPopup == null)
                 CreatePopup();
+            if (_comboPopup == null) return;
 
             _resizePoint = ResizePoint.NotDefined;
 
@@ -137,16 +138,18 @@ namespace CustomControls {
 
             e.DrawBackground();
 
+            System.Drawing.Brush brush = new System.Drawing.SolidBrush(e.ForeColor);
             if (e.Index < 0) {
                 e.Graphics.DrawString(string.Empty, e.Font,
-                    new System.Drawing.SolidBrush(e.ForeColor),
+                    brush,
                     e.Bounds.Left, e.Bounds.Top);
             }
             else {
                 e.Graphics.DrawString(this.Items[e.Index].ToString(), e.Font,
-                    new System.Drawing.SolidBrush(e.ForeColor),
+                    brush,
                     e.Bounds.Left, e.Bounds.Top);
             }
+            brush.Dispose();
             e.DrawFocusRectangle();
         }
 
@@ -164,6 +167,7 @@ namespace CustomControls {
         protected override void OnMouseWheel(MouseEventArgs e) {
             if (_comboPopup == null)
                 CreatePopup();
+            if (_comboPopup == null) return;
 
             if (e.Delta > 0) {
                 _comboPopup.GetType().GetMethod("SelectPreviousItem").Invoke(_comboPopup, null);
@@ -176,6 +180,7 @@ namespace CustomControls {
         private void JalrodorComboBox_KeyDown(object sender, KeyEventArgs e) {
             if (_comboPopup == null)
                 CreatePopup();
+            if (_comboPopup == null) return;
 
             switch (e.KeyCode) {
                 case Keys.Down:
@@ -202,9 +207,9 @@ namespace CustomControls {
         }
 
         /// <summary>
-        /// Builds JalrodorComboBoxPopup&lt;_objectType&gt; by reflection. If creation fails and the
-        /// user does not abort, _comboPopup may still be null and the lines after the catch will
-        /// throw.
+        /// Builds JalrodorComboBoxPopup&lt;_objectType&gt; by reflection, replacing and disposing an
+        /// earlier popup. If creation fails, Retry builds it again; Abort and Ignore leave
+        /// _comboPopup as it was, null when there was none.
         /// </summary>
         private void CreatePopup() {
             if (null == _objectType) throw new ArgumentNullException("_objectType");
@@ -219,6 +224,7 @@ namespace CustomControls {
             {
                 Type comboPopupType = createGenericType.MakeGenericType(_objectType);
                 {
+                    Form oldPopup = _comboPopup;
                     try {
                         _comboPopup = Activator.CreateInstance(comboPopupType,
                             this, col) as Form;
@@ -227,13 +233,21 @@ namespace CustomControls {
                     }
                     catch (Exception ex) {
                         JalrodorLogging.WriteStackTrace(ex);
-                        if (MessageBox.Show("Exception throwed!", ex.StackTrace, MessageBoxButtons.AbortRetryIgnore) == DialogResult.Abort) {
+                        DialogResult answer = MessageBox.Show(ex.StackTrace, "Exception throwed!", MessageBoxButtons.AbortRetryIgnore);
+                        if (answer == DialogResult.Abort) {
                             Application.Exit();
                         }
+                        else if (answer == DialogResult.Retry) {
+                            CreatePopup();
+                        }
+                        return;
                     }
 
                     _comboPopup.Width = this.Width;
-                    _comboPopup.Height = this.DropDownHeight;
+                    // A popup built again keeps the height of the one it replaces, as DropDownHeight
+                    // is 1 by then.
+                    _comboPopup.Height = oldPopup == null ? this.DropDownHeight : oldPopup.Height;
+                    if (oldPopup != null) oldPopup.Dispose();
 
                     if (this.SelectedIndex > -1) {
                         _dataGridView.Rows[this.SelectedIndex].Selected = true;

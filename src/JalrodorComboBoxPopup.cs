@@ -329,13 +329,14 @@ namespace CustomControls {
         }
 
         /// <summary>
-        /// Return commits the highlighted row by index; Escape restores the index saved on
-        /// activation. Both hide the popup and return focus to the box.
+        /// Return commits the highlighted row by index, if there is one; Escape restores the index
+        /// saved on activation. Both hide the popup and return focus to the box.
         /// </summary>
         private void dataGridView_PreviewKeyDown(object sender, PreviewKeyDownEventArgs e) {
             if (e.KeyCode == Keys.Return) {
                 this.Hide();
-                _parentComboBox.SelectedIndex = dataGridView.SelectedRows[0].Index;
+                if (dataGridView.SelectedRows.Count > 0)
+                    _parentComboBox.SelectedIndex = dataGridView.SelectedRows[0].Index;
 
                 _parentComboBox.Focus();
 
@@ -524,6 +525,8 @@ namespace CustomControls {
         /// flags, so it must not be renamed.
         /// </summary>
         void Clear() {
+            // The rows go first, as the grid may move its selection while they are removed.
+            dataGridView.RowCount = 0;
             _collection.Clear();
         }
 

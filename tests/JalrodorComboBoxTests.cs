@@ -19,6 +19,11 @@ public class JalrodorComboBoxTests {
         DataGridViewColumn[] visible = grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).ToArray();
         Assert.Equal(new[] { "Article name", "Article number", "Colour", "Goods type" }, visible.Select(c => c.HeaderText));
         Assert.Equal(new object[] { "Aran", "C-3", "Cream", "Knitwear" }, visible.Select(c => grid.Rows[2].Cells[c.Index].Value));
+
+        int height = Ui.Popup(box).Height;
+        box.Clear();
+        box.FillWithValues(new object[] { Ui.Article("Kilt", "D-4") }, typeof(MaColoredArticle));
+        Assert.Equal(height, Ui.Popup(box).Height);
     }
 
     [Fact]
@@ -100,6 +105,12 @@ public class JalrodorComboBoxTests {
         Assert.Equal("A-1 Tee", box.SelectedItem.ToString());
         Ui.Key(grid, Keys.Escape);
         Assert.Equal("B-2 Polo", box.SelectedItem.ToString());
+        Assert.False(popup.Visible);
+
+        box.Clear();
+        Ui.DropDown(box);
+        Ui.Key(grid, Keys.Return);
+        Assert.Equal(-1, box.SelectedIndex);
         Assert.False(popup.Visible);
     }
 
@@ -185,6 +196,7 @@ public class JalrodorComboBoxTests {
         box.Clear();
 
         Assert.Empty(box.Items);
+        Assert.Equal(0, Ui.Grid(box).RowCount);
         Assert.Empty((System.Collections.IEnumerable)Ui.Get(Ui.Popup(box), "_collection"));
     }
 
@@ -236,14 +248,14 @@ public class JalrodorComboBoxTests {
 
     [Fact]
     public void APopupThatCannotBeBuiltIsLoggedAndReportedInAnAbortRetryIgnoreBox() {
-        string[] buttons = null;
+        var buttons = new System.Collections.Generic.List<string[]>();
         Timer timer = new Timer { Interval = 100 };
         timer.Tick += delegate {
-            Form messageBox = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+            Form messageBox = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
             if (messageBox != null) {
-                timer.Stop();
-                buttons = messageBox.Controls.OfType<Button>().Select(b => b.Text).OrderBy(t => t).ToArray();
-                messageBox.DialogResult = DialogResult.Ignore;
+                buttons.Add(messageBox.Controls.OfType<Button>().Select(b => b.Text).OrderBy(t => t).ToArray());
+                // Retry builds the popup again, which fails again; Ignore leaves the box without one.
+                messageBox.DialogResult = buttons.Count == 1 ? DialogResult.Retry : DialogResult.Ignore;
             }
         };
         StringWriter error = new StringWriter();
@@ -252,7 +264,9 @@ public class JalrodorComboBoxTests {
         try {
             timer.Start();
             // The items are no MaArticle, so the popup's constructor fails on them.
-            Record.Exception(() => new JalrodorComboBox().FillWithValues(new object[] { Ui.Article("Polo", "B-2") }, typeof(MaArticle)));
+            JalrodorComboBox box = new JalrodorComboBox();
+            Assert.Null(Record.Exception(() => box.FillWithValues(new object[] { Ui.Article("Polo", "B-2") }, typeof(MaArticle))));
+            Assert.Null(Record.Exception(() => Ui.Call(box, "OnDropDown", EventArgs.Empty)));
         }
         finally {
             timer.Dispose();
@@ -261,6 +275,7 @@ public class JalrodorComboBoxTests {
 
         Assert.Contains("InvalidCastException", error.ToString());
         Assert.Contains("JalrodorComboBoxPopup", error.ToString());
-        Assert.Equal(new[] { "Abort", "Ignore", "Retry" }, buttons);
+        Assert.Equal(3, buttons.Count);
+        Assert.All(buttons, b => Assert.Equal(new[] { "Abort", "Ignore", "Retry" }, b));
     }
 }
