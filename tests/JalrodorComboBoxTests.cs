@@ -205,12 +205,12 @@ public class JalrodorComboBoxTests {
         JalrodorComboBox box = Ui.FilledBox();
         box.SelectedIndex = 2;
 
-        Assert.Equal(Render(null, box.Font), Render(e => Ui.Call(box, "OnDrawItem", e), box.Font, -1));
-        Assert.Equal(Render(g => g.DrawString("C-3 Aran", box.Font, Brushes.Black, 0, 0), box.Font),
+        Assert.Equal(Render(null), Render(e => Ui.Call(box, "OnDrawItem", e), box.Font, -1));
+        Assert.Equal(Render(g => g.DrawString("C-3 Aran", box.Font, Brushes.Black, 0, 0)),
             Render(e => Ui.Call(box, "OnDrawItem", e), box.Font, box.SelectedIndex));
     }
 
-    static Color[] Render(Action<Graphics> draw, Font font) {
+    static Color[] Render(Action<Graphics> draw) {
         using (Bitmap bitmap = new Bitmap(120, 20)) {
             using (Graphics g = Graphics.FromImage(bitmap)) {
                 g.Clear(Color.White);
@@ -222,7 +222,7 @@ public class JalrodorComboBoxTests {
 
     static Color[] Render(Action<DrawItemEventArgs> drawItem, Font font, int index) {
         return Render(g => drawItem(new DrawItemEventArgs(g, font, new Rectangle(0, 0, 120, 20), index,
-            DrawItemState.None, Color.Black, Color.White)), font);
+            DrawItemState.None, Color.Black, Color.White)));
     }
 
     [Fact]
