@@ -220,47 +220,42 @@ namespace CustomControls {
                 col.Add(o as MaBase);
             }
 
-            Type createGenericType = typeof(JalrodorComboBoxPopup<>);
-            {
-                Type comboPopupType = createGenericType.MakeGenericType(_objectType);
-                {
-                    Form oldPopup = _comboPopup;
-                    try {
-                        _comboPopup = Activator.CreateInstance(comboPopupType,
-                            this, col) as Form;
-                        _dataGridView = _comboPopup.GetType().GetProperty("DataGridViewObject").
-                            GetGetMethod().Invoke(_comboPopup, null) as DataGridView;
-                    }
-                    catch (Exception ex) {
-                        JalrodorLogging.WriteStackTrace(ex);
-                        DialogResult answer = MessageBox.Show(ex.StackTrace, "Exception throwed!", MessageBoxButtons.AbortRetryIgnore);
-                        if (answer == DialogResult.Abort) {
-                            Application.Exit();
-                        }
-                        else if (answer == DialogResult.Retry) {
-                            CreatePopup();
-                        }
-                        return;
-                    }
-
-                    _comboPopup.Width = this.Width;
-                    // A popup built again keeps the height of the one it replaces, as DropDownHeight
-                    // is 1 by then.
-                    _comboPopup.Height = oldPopup == null ? this.DropDownHeight : oldPopup.Height;
-                    if (oldPopup != null) oldPopup.Dispose();
-
-                    if (this.SelectedIndex > -1) {
-                        _dataGridView.Rows[this.SelectedIndex].Selected = true;
-                    }
-                    else {
-                        _dataGridView.ClearSelection();
-                    }
-
-                    // After the popup takes its height from DropDownHeight, that height is reduced
-                    // to 1 so the native drop-down is as small as possible.
-                    this.DropDownHeight = 1;
-                }
+            Type comboPopupType = typeof(JalrodorComboBoxPopup<>).MakeGenericType(_objectType);
+            Form oldPopup = _comboPopup;
+            try {
+                _comboPopup = Activator.CreateInstance(comboPopupType,
+                    this, col) as Form;
+                _dataGridView = _comboPopup.GetType().GetProperty("DataGridViewObject").
+                    GetGetMethod().Invoke(_comboPopup, null) as DataGridView;
             }
+            catch (Exception ex) {
+                JalrodorLogging.WriteStackTrace(ex);
+                DialogResult answer = MessageBox.Show(ex.StackTrace, "Exception throwed!", MessageBoxButtons.AbortRetryIgnore);
+                if (answer == DialogResult.Abort) {
+                    Application.Exit();
+                }
+                else if (answer == DialogResult.Retry) {
+                    CreatePopup();
+                }
+                return;
+            }
+
+            _comboPopup.Width = this.Width;
+            // A popup built again keeps the height of the one it replaces, as DropDownHeight
+            // is 1 by then.
+            _comboPopup.Height = oldPopup == null ? this.DropDownHeight : oldPopup.Height;
+            if (oldPopup != null) oldPopup.Dispose();
+
+            if (this.SelectedIndex > -1) {
+                _dataGridView.Rows[this.SelectedIndex].Selected = true;
+            }
+            else {
+                _dataGridView.ClearSelection();
+            }
+
+            // After the popup takes its height from DropDownHeight, that height is reduced
+            // to 1 so the native drop-down is as small as possible.
+            this.DropDownHeight = 1;
         }
 
         public void Clear() {
