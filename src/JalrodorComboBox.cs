@@ -97,19 +97,19 @@ namespace CustomControls {
             Point point = 
                 this.Parent.PointToScreen(new Point(this.Location.X, this.Location.Y + this.Height));
             
-            Point right = 
+            Point lowerRight = 
                 this.Parent.PointToScreen(new Point(this.Location.X + _comboPopup.Width,this.Location.Y + _comboPopup.Height + this.Height));
             
 
-            if (right.X > Screen.PrimaryScreen.Bounds.Width) {
-                point.X = point.X - (right.X - Screen.PrimaryScreen.Bounds.Width);
+            if (lowerRight.X > Screen.PrimaryScreen.Bounds.Width) {
+                point.X = point.X - (lowerRight.X - Screen.PrimaryScreen.Bounds.Width);
                 _resizePoint |= ResizePoint.Left;
             }
             else {
                 _resizePoint |= ResizePoint.Right;
             }
 
-            if (right.Y > Screen.PrimaryScreen.Bounds.Height) {
+            if (lowerRight.Y > Screen.PrimaryScreen.Bounds.Height) {
                 // Places the popup directly above the box, which is one popup height plus one box
                 // height higher than the below position.
                 point.Y = point.Y - (_comboPopup.Height + this.Height);
