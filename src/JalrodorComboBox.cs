@@ -138,7 +138,7 @@ namespace CustomControls {
 
             e.DrawBackground();
 
-            System.Drawing.Brush brush = new System.Drawing.SolidBrush(e.ForeColor);
+            Brush brush = new SolidBrush(e.ForeColor);
             if (e.Index < 0) {
                 e.Graphics.DrawString(string.Empty, e.Font,
                     brush,

@@ -189,7 +189,7 @@ namespace CustomControls {
         /// Columns[path] lookups in the sort code find the column. The first two columns are
         /// hidden.
         /// </summary>
-        private System.Windows.Forms.DataGridViewColumn[] CreateColumns() {
+        private DataGridViewColumn[] CreateColumns() {
             DataGridViewColumn[] columns = new DataGridViewColumn[6];
             {
                 DataGridViewTextBoxColumn col = new DataGridViewTextBoxColumn();
@@ -415,7 +415,7 @@ namespace CustomControls {
         /// 10 px of the corner given by the box's ResizePointLocation. Otherwise the message gets
         /// no base handling, so the popup can be resized only from that one corner.
         /// </summary>
-        protected override void WndProc(ref System.Windows.Forms.Message m) {
+        protected override void WndProc(ref Message m) {
             const int WM_NCHITTEST = 0x0084;
 
             if (m.Msg == WM_NCHITTEST) {
