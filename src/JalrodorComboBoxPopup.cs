@@ -492,7 +492,7 @@ namespace CustomControls {
                 row.Selected = _collection.IsSelected(row.Index);
                 // Resets the per-item flag after restoring, so stale flags cannot affect the next
                 // sort.
-                _collection.SetItemSelection(row.Index, default(bool));
+                _collection.SetItemSelection(row.Index, false);
             }
         }
 
